@@ -525,7 +525,7 @@ namespace LinkedLightsCraft
 
             // Patches are removed before the registries are cleared, so patched code cannot
             // repopulate them afterwards.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGuid);
             ChestToggleUI.DestroyAll();
             LightRingVisual.DestroyAll();
             MinimapZoneOverlay.Clear();
