@@ -40,13 +40,14 @@ namespace LinkedLightsCraft
                 return;
             }
 
+            // Read first: rebuilding the graph prunes destroyed lights and may mark the rings dirty.
+            HashSet<Fireplace> linked = PerimeterGraphCache.GetStationConnectedLights();
             if (_dirty)
             {
                 Clear();
                 _dirty = false;
             }
 
-            HashSet<Fireplace> linked = PerimeterGraphCache.GetStationConnectedLights();
             float radius = LinkedLightsPlugin.LightRadius;
             float maxSqr = ShowDistance * ShowDistance;
             foreach (Fireplace light in LinkedLightsPlugin.ActiveLights)
@@ -63,7 +64,7 @@ namespace LinkedLightsCraft
 
                 if (ring == null)
                 {
-                    ring = CreateRing(light.transform.position, radius);
+                    ring = CreateRing(light, radius);
                     _rings[light] = ring;
                 }
 
@@ -74,12 +75,15 @@ namespace LinkedLightsCraft
             }
         }
 
-        private static LineRenderer CreateRing(Vector3 center, float radius)
+        // The ring hangs under its light, so it goes when the light is destroyed.
+        private static LineRenderer CreateRing(Fireplace light, float radius)
         {
             if (_sharedMaterial == null)
                 _sharedMaterial = new Material(Shader.Find("Sprites/Default"));
 
+            Vector3 center = light.transform.position;
             var go = new GameObject(RingObjectName);
+            go.transform.SetParent(light.transform, false);
             LineRenderer line = go.AddComponent<LineRenderer>();
             line.sharedMaterial = _sharedMaterial;
             line.useWorldSpace = true;
