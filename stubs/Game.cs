@@ -154,7 +154,7 @@ public class Humanoid : Character
 
 public class Player : Humanoid
 {
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild, IsKnown }
 
     public static Player m_localPlayer;
     public long m_playerID;

@@ -104,7 +104,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(bool v) => m_writer.Write(v);
     public void Write(int v) => m_writer.Write(v);

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class UITooltip : MonoBehaviour

@@ -290,9 +290,7 @@ namespace UnityEngine
         internal Transform m_parent;
         internal List<Transform> m_children = new List<Transform>();
         public Vector3 position { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
         public Transform parent => m_parent;
-        public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform parent, bool worldPositionStays = true)
@@ -398,7 +396,6 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Abs(float f) => Math.Abs(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -437,10 +434,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 
     public class Shader : Object
