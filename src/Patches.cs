@@ -460,8 +460,8 @@ internal static class Patches {
             return;
         }
 
-        // This is set during propagation, so the RPC_ToggleEnabled calls made for the other wards
-        // return early instead of propagating again.
+        // This is set during propagation, so an RPC_ToggleEnabled run while it lasts returns early
+        // instead of propagating again.
         _isSyncingPerimeterWards = true;
         try {
             for (int i = 0; i < others.Count; i++) {
@@ -484,15 +484,13 @@ internal static class Patches {
                     continue;
                 }
 
-                // The owner writes the state directly. Any other ward gets the ToggleEnabled RPC,
-                // which flips the state, so it reaches newState only because its state was checked
-                // as different just above.
-                if (zNetView.IsOwner()) {
-                    ValheimAccess.SetWardEnabled(ward, newState);
-                } else {
-                    // send as the toggling player so the target ward's owner applies its own permission check
-                    zNetView.InvokeRPC("ToggleEnabled", new object[] { playerID });
+                // The state is written directly, by the ward's owner: another peer's ward is claimed
+                // first. A ToggleEnabled RPC would flip it on its owner, whose own propagation is not
+                // held back by this local flag, so a ward could be flipped twice.
+                if (!zNetView.IsOwner()) {
+                    zNetView.ClaimOwnership();
                 }
+                ValheimAccess.SetWardEnabled(ward, newState);
             }
         } finally {
             _isSyncingPerimeterWards = false;

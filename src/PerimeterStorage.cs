@@ -278,7 +278,8 @@ namespace LinkedLightsCraft
         }
 
         // Remote: package is ZPackage { ZDOID zdoid, string sharedName, int amount, int quality }.
-        // Only the current chest owner acts; others drop the request.
+        // The current chest owner acts, even while it has the chest open, since the sender has
+        // already taken the items; a peer that no longer owns the chest hands the request on.
         private static void RPC_RemoveFromChest(long sender, ZPackage pkg)
         {
             if (pkg == null || ZNetScene.instance == null)
@@ -296,11 +297,18 @@ namespace LinkedLightsCraft
                 if (go == null)
                     return;
                 var container = go.GetComponent<Container>();
-                if (container == null || container.IsInUse())
+                if (container == null)
                     return;
                 var netView = container.GetComponent<ZNetView>();
-                if (netView == null || !netView.IsValid() || !netView.IsOwner())
+                if (netView == null || !netView.IsValid())
                     return;
+                if (!netView.IsOwner())
+                {
+                    long ownerPeerId = netView.GetZDO().GetOwner();
+                    if (ownerPeerId != 0L)
+                        SendRemoveFromChestRpc(ownerPeerId, zdoid, sharedName, amount, quality);
+                    return;
+                }
 
                 Inventory inv = container.GetInventory();
                 if (inv == null)

@@ -105,8 +105,12 @@ public class SyncTests
         Assert.Equal((5L, "LinkedLights_RemoveFromChest"), (call.target, call.method));
 
         chest.GetInventory().AddItem(World.Stack(w.Wood, 4));
-        zdo.SetOwner(ZNet.GetUID());
+        zdo.SetOwner(7L);
         ZRoutedRpc.instance.Deliver(2L, call.method, call.parameters);
+        Assert.Equal((7L, call.method), (ZRoutedRpc.instance.m_sent.Last().target, ZRoutedRpc.instance.m_sent.Last().method));
+        zdo.SetOwner(ZNet.GetUID());
+        chest.SetInUse(true); // the owner has it open
+        ZRoutedRpc.instance.Deliver(7L, call.method, ZRoutedRpc.instance.m_sent.Last().parameters);
         Assert.Equal(6, World.Count(chest.GetInventory(), w.Wood));
     }
 

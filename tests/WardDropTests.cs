@@ -124,6 +124,25 @@ public class WardDropTests
         Assert.True(a.IsEnabled() && owned.IsEnabled() && remote.IsEnabled());
     }
 
+    [Fact]
+    public void ToggleWithWardsOwnedByTwoOtherPeersLeavesEachInTheNewState()
+    {
+        using World w = Chain();
+        PrivateArea a = Ward(w, 0f, 1L, false), b = Ward(w, 40f, 1L, false), c = Ward(w, 60f, 1L, false);
+        // Each peer's ToggleEnabled runs later on that peer, outside this toggle's propagation.
+        var network = new Queue<System.Action>();
+        foreach (var (ward, owner) in new[] { (b, 2L), (c, 3L) })
+        {
+            ward.GetComponent<ZNetView>().GetZDO().SetOwner(owner);
+            ward.GetComponent<ZNetView>().Register<long>("ToggleEnabled", (uid, player) => network.Enqueue(() => ward.RPC_ToggleEnabled(uid, player)));
+        }
+        Extend(true);
+        a.RPC_ToggleEnabled(1L, 1L);
+        while (network.Count > 0)
+            network.Dequeue()();
+        Assert.True(a.IsEnabled() && b.IsEnabled() && c.IsEnabled());
+    }
+
     [Theory]
     [InlineData(80f, 2L, 1L)]  // not the player's to manage
     [InlineData(200f, 1L, 1L)] // another perimeter
