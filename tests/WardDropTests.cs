@@ -117,19 +117,10 @@ public class WardDropTests
     public void ToggleSpreadsToTheWardsOfThePerimeterThePlayerManages()
     {
         using World w = Chain();
-        PrivateArea a = Ward(w, 0f, 1L, false), owned = Ward(w, 40f, 2L, false, 1L), remote = Ward(w, 60f, 1L, false);
-        remote.GetComponent<ZNetView>().GetZDO().SetOwner(2L);
-        Extend(true);
-        a.RPC_ToggleEnabled(1L, 1L);
-        Assert.True(a.IsEnabled() && owned.IsEnabled() && remote.IsEnabled());
-    }
-
-    [Fact]
-    public void ToggleWithWardsOwnedByTwoOtherPeersLeavesEachInTheNewState()
-    {
-        using World w = Chain();
-        PrivateArea a = Ward(w, 0f, 1L, false), b = Ward(w, 40f, 1L, false), c = Ward(w, 60f, 1L, false);
-        // Each peer's ToggleEnabled runs later on that peer, outside this toggle's propagation.
+        PrivateArea a = Ward(w, 0f, 1L, false), owned = Ward(w, 40f, 2L, false, 1L);
+        PrivateArea b = Ward(w, 60f, 1L, false), c = Ward(w, 100f, 1L, false);
+        // Wards owned by peers 2 and 3: their ToggleEnabled runs later on that peer, outside this
+        // toggle's propagation.
         var network = new Queue<System.Action>();
         foreach (var (ward, owner) in new[] { (b, 2L), (c, 3L) })
         {
@@ -140,7 +131,7 @@ public class WardDropTests
         a.RPC_ToggleEnabled(1L, 1L);
         while (network.Count > 0)
             network.Dequeue()();
-        Assert.True(a.IsEnabled() && b.IsEnabled() && c.IsEnabled());
+        Assert.True(a.IsEnabled() && owned.IsEnabled() && b.IsEnabled() && c.IsEnabled());
     }
 
     [Theory]
