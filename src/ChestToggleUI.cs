@@ -273,10 +273,10 @@ namespace LinkedLightsCraft
                 wrapMode = TextureWrapMode.Clamp
             };
 
-            Color day = excluded ? new Color(0.68f, 0.36f, 0.36f, 0.9f) : new Color(0.45f, 0.9f, 0.5f, 1f);
-            Color night = excluded ? new Color(0.58f, 0.34f, 0.34f, 0.9f) : new Color(0.96f, 0.78f, 0.33f, 1f);
-            Color dayShadow = excluded ? new Color(0.68f, 0.36f, 0.36f, 0.14f) : new Color(0.45f, 0.9f, 0.5f, 0.22f);
-            Color nightShadow = excluded ? new Color(0.58f, 0.34f, 0.34f, 0.14f) : new Color(0.96f, 0.78f, 0.33f, 0.22f);
+            Color leftEdge = excluded ? new Color(0.68f, 0.36f, 0.36f, 0.9f) : new Color(0.45f, 0.9f, 0.5f, 1f);
+            Color rightEdge = excluded ? new Color(0.58f, 0.34f, 0.34f, 0.9f) : new Color(0.96f, 0.78f, 0.33f, 1f);
+            Color leftFill = excluded ? new Color(0.68f, 0.36f, 0.36f, 0.14f) : new Color(0.45f, 0.9f, 0.5f, 0.22f);
+            Color rightFill = excluded ? new Color(0.58f, 0.34f, 0.34f, 0.14f) : new Color(0.96f, 0.78f, 0.33f, 0.22f);
             Color overlap = excluded ? new Color(0.75f, 0.42f, 0.4f, 0.24f) : new Color(1f, 0.94f, 0.68f, 0.55f);
             Color exStroke = new Color(0.95f, 0.42f, 0.38f, 0.95f);
 
@@ -296,16 +296,16 @@ namespace LinkedLightsCraft
                     if (inLeft && inRight)
                         c = overlap;
                     else if (inLeft)
-                        c = dayShadow;
+                        c = leftFill;
                     else if (inRight)
-                        c = nightShadow;
+                        c = rightFill;
 
                     if (edgeLeft && edgeRight)
-                        c = Color.Lerp(day, night, 0.5f);
+                        c = Color.Lerp(leftEdge, rightEdge, 0.5f);
                     else if (edgeLeft)
-                        c = day;
+                        c = leftEdge;
                     else if (edgeRight)
-                        c = night;
+                        c = rightEdge;
 
                     if (excluded && x >= 10 && x <= 53 && y >= 10 && y <= 53)
                     {

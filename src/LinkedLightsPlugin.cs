@@ -745,16 +745,16 @@ namespace LinkedLightsCraft
                 float r = node.Radius;
                 if ((point - node.Position).sqrMagnitude > r * r) continue;
 
-                int pcid = node.ComponentId;
+                int perimeterId = node.ComponentId;
                 // This skips only consecutive nodes of the same component. A component met again
                 // later is rescanned, which costs time but gives the same answer.
-                if (pcid == lastPerimeterId) continue;
-                lastPerimeterId = pcid;
+                if (perimeterId == lastPerimeterId) continue;
+                lastPerimeterId = perimeterId;
 
                 for (int j = 0; j < nodes.Count; j++)
                 {
                     PerimeterNode nj = nodes[j];
-                    if (nj.Station == null || nj.ComponentId != pcid) continue;
+                    if (nj.Station == null || nj.ComponentId != perimeterId) continue;
                     // Only a Workbench makes the point protected. Other crafting stations in the
                     // same component do not.
                     if (nj.StationName == WorkbenchStationName) return true;

@@ -808,14 +808,14 @@ internal static class Patches {
             int inventoryConsumed = Mathf.Max(0, preInv - postInv);
             // This is the shortfall taken from the containers. Example: 10 wood required, the
             // inventory held 4 and vanilla removed those 4, so consumed is 4 and 6 come out of
-            // linked containers near the player. With 10 in the inventory, restored is 0 and
+            // linked containers near the player. With 10 in the inventory, shortfall is 0 and
             // nothing is pulled.
-            int restored = required - inventoryConsumed;
-            if (restored <= 0) {
+            int shortfall = required - inventoryConsumed;
+            if (shortfall <= 0) {
                 continue;
             }
 
-            PerimeterStorage.RemoveItem(playerPos, sharedName, restored, -1);
+            PerimeterStorage.RemoveItem(playerPos, sharedName, shortfall, -1);
         }
     }
 
@@ -1004,8 +1004,8 @@ internal static class Patches {
             return;
         }
 
-        int req = resource.GetAmount(qualityLevel) * craftMultiplier;
-        if (req <= 0) {
+        int required = resource.GetAmount(qualityLevel) * craftMultiplier;
+        if (required <= 0) {
             return;
         }
 
@@ -1026,7 +1026,7 @@ internal static class Patches {
         // Gold only when the inventory alone falls short but inventory plus containers cover it.
         // Example: 4 carried and 6 in containers for 10 required shows "10/10" in gold, while 12
         // carried and 3 in containers shows "15/10" in the normal color.
-        UpdateRequirementText(panelElement, string.Format("{0}/{1}", combined, req), playerInventoryCount < req && combined >= req);
+        UpdateRequirementText(panelElement, string.Format("{0}/{1}", combined, required), playerInventoryCount < required && combined >= required);
     }
 
     // writes the text (and optionally the gold highlight) to the row's res_amount label, TMP_Text first, then legacy UI Text, via reflection cached per type

@@ -332,11 +332,11 @@ namespace LinkedLightsCraft
                 && preferredContainer.GetInventory() != null)
             {
                 var preferredNetView = preferredContainer.GetComponent<ZNetView>();
-                bool preferredOwnZdoLocal = preferredNetView == null || !preferredNetView.IsValid()
+                bool preferredOwnZdo = preferredNetView == null || !preferredNetView.IsValid()
                     || preferredNetView.IsOwner();
                 if (preferredContainer.GetInventory().AddItem(item))
                 {
-                    if (!preferredOwnZdoLocal)
+                    if (!preferredOwnZdo)
                         SaveContainer(preferredContainer);
                     InvalidateCache();
                     return;
