@@ -576,8 +576,7 @@ internal static class Patches {
     [HarmonyPostfix]
     static void Player_HaveRequirements(Player __instance, Piece piece, Player.RequirementMode mode, ref bool __result) {
         // This only turns a vanilla false into true; it never denies.
-        if (__result)
-         {
+        if (__result) {
             return;
         }
 

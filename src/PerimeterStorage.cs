@@ -268,7 +268,7 @@ namespace LinkedLightsCraft
                 pkg.Write(sharedName);
                 pkg.Write(amount);
                 pkg.Write(quality);
-                ZRoutedRpc.instance.InvokeRoutedRPC(ownerPeerId, RemoveChestRpcName, new object[] { pkg });
+                ZRoutedRpc.instance.InvokeRoutedRPC(ownerPeerId, RemoveChestRpcName, pkg);
             }
             catch (Exception ex)
             {

@@ -63,7 +63,7 @@ namespace LinkedLightsCraft
             // not available.
             MonoBehaviour runner = LinkedLightsPlugin.Instance != null
                 ? LinkedLightsPlugin.Instance
-                : (MonoBehaviour)ZNet.instance;
+                : ZNet.instance;
             if (runner != null)
             {
                 runner.StartCoroutine(SendToPeerDelayed(peerId, SyncDelaySeconds));
